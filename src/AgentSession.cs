@@ -25,6 +25,10 @@ namespace PriteTro
         public string ForwardPrinterName = "";     // 静默转发到的真实打印机名称
         public bool AutoForwardPrint;              // 是否自动转发真实打印
         public bool AutoOpenBrowser = true;
+        public bool AutoUpdateEnabled = true;      // 启动时静默检查并安装新版本
+        public bool VirtualPrinterEnabled;         // 已创建易宠透传虚拟打印机
+        public bool VirtualPrinterSetAsDefault;    // 虚拟打印机同时设为系统默认
+        public string OriginalDefaultPrinterName = ""; // 创建虚拟打印机前的系统默认打印机
         public int PillX = -99999;
         public int PillY = -99999;
     }
