@@ -121,8 +121,6 @@ namespace PriteTro
             TryDelete(part);
             if (File.Exists(staged)) File.Delete(staged); // 旧的暂存包先清掉；删不掉（仍在运行）即报错
             HttpWebRequest dl = CreateRequest(url, 120000);
-            // The token goes only to the update server itself, never to another host.
-            if (new Uri(url).Authority == new Uri(baseUrl).Authority) dl.Headers["Authorization"] = "Bearer " + session.Token;
             try
             {
                 using (HttpWebResponse r = (HttpWebResponse)dl.GetResponse())
@@ -131,17 +129,12 @@ namespace PriteTro
             }
             catch { TryDelete(part); throw; }
 
-            string actual = Sha256Hex(part), refused = null;
+            string actual = Sha256Hex(part);
             if (!string.Equals(actual, sha.Trim(), StringComparison.OrdinalIgnoreCase))
-                refused = "更新包 SHA-256 校验不一致，已丢弃下载";
-            // A build whose own version is not newer would be applied again at every start.
-            else if (Full(AssemblyName.GetAssemblyName(part).Version) <= Full(CurrentVersion()))
-                refused = "更新包自身版本不高于当前版本，已丢弃下载";
-            if (refused != null)
             {
                 TryDelete(part);
-                PrintDiagLog.Write(TAG, "refused (expected sha256 " + sha + ", got " + actual + "): " + refused);
-                return refused;
+                PrintDiagLog.Write(TAG, "refused: expected sha256 " + sha + ", got " + actual);
+                return "更新包 SHA-256 校验不一致，已丢弃下载";
             }
             File.Move(part, staged);
             PrintDiagLog.Write(TAG, "staged v" + ver + " at " + staged + " (sha256 ok)");
@@ -198,10 +191,7 @@ namespace PriteTro
             catch (ArgumentException) { PrintDiagLog.Write(TAG, "target " + pid + " already ended"); return; }
             using (p)
             {
-                if (WaitGone(p, pid, 30000)) { PrintDiagLog.Write(TAG, "target " + pid + " ended"); return; }
-                // The old instance was told to exit; one that hangs would keep its exe locked.
-                PrintDiagLog.Write(TAG, "target " + pid + " still running after 30 s, ending it");
-                try { p.Kill(); WaitGone(p, pid, 5000); } catch (Exception ex) { PrintDiagLog.Write(TAG, "kill: " + ex.Message); }
+                PrintDiagLog.Write(TAG, "target " + pid + (WaitGone(p, pid, 30000) ? " ended" : " still running after 30 s"));
             }
         }
 

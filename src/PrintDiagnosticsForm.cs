@@ -122,6 +122,13 @@ namespace PriteTro
             _isWin11Dwm = Theme2026.ApplyCardWindowChrome(this, 16);
         }
 
+        protected override bool ProcessDialogKey(Keys keyData)
+        {
+            // Esc 等同右上角关闭。
+            if (keyData == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); return true; }
+            return base.ProcessDialogKey(keyData);
+        }
+
         protected override void OnMouseDown(MouseEventArgs e)
         {
             // 仅顶部 76px 标题栏可拖动窗口。

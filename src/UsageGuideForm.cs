@@ -23,26 +23,26 @@ namespace PriteTro
         private static readonly Section[] Sections = new Section[]
         {
             new Section { Icon = "lock", Title = "登录医院账号", Lines = new[] {
-                "用医院账号手机号和登录密码登录，登录后绑定当前诊室，下次启动自动进入。",
-                "服务器地址默认无需修改；医院独立部署时，点登录窗口下方的「切换服务器」填写地址。",
+                "用医院账号手机号和登录密码登录并绑定当前诊室，下次启动自动进入。",
+                "服务器地址默认无需修改；医院独立部署时，点登录窗口的「切换服务器」填写地址。",
                 "更换账号：在快捷面板点「切换医院账号」。" } },
             new Section { Icon = "snip", Title = "抓取处方单", Lines = new[] {
                 "框选截屏（Alt+Q）：拖框选中 HIS 上的处方区域，松开鼠标即上传识别。",
                 "抓 HIS 窗口（Alt+W）：一键抓取当前 HIS 窗口。",
-                "图片：把 PNG / JPG / BMP 处方图拖到悬浮球或快捷面板上，也可在面板中选择图片。",
-                "打印自动抓单：开启「实体打印机自动监听」后，医生在 HIS 点打印即自动抓取，原纸张照常出纸。" } },
+                "图片：把 PNG / JPG / BMP 处方图拖到悬浮球或快捷面板上，也可在面板中选择。",
+                "打印即抓单：开启「实体打印机自动监听」后，HIS 点打印即自动抓取，照常出纸。" } },
             new Section { Icon = "browser", Title = "在确认台核对处方", Lines = new[] {
-                "上传后在浏览器打开住院处方确认台：左侧原单对照，右侧 AI 识别的医嘱，核对无误后确认。",
-                "快捷面板的「最近捕获」卡片可再次打开该单草稿；「打开住院处方确认台」进入确认台列表。" } },
+                "上传后浏览器自动打开住院处方确认台：左侧原单，右侧 AI 识别的医嘱，核对后确认。",
+                "快捷面板「最近捕获」卡片可再次打开该单；「打开住院处方确认台」进入列表。" } },
             new Section { Icon = "printer", Title = "配置易宠透传打印机", Lines = new[] {
-                "打开「打印设置与环境诊断」，选好出纸的实体打印机，点「一键创建易宠打印机」（需管理员授权）。",
-                "HIS 打印到【易宠处方打印机】时先抓单上传，再自动转发到所选实体打印机出纸。",
-                "勾选「同时设为本机默认打印机」后 HIS 无需改配置；卸载时自动恢复原默认打印机。",
-                "「开启队列直采权限」允许直接读取系统打印队列；「打印环境诊断」可一次检查驱动、队列与打印机。" } },
+                "在「打印设置与环境诊断」选好出纸的实体打印机，点「一键创建易宠打印机」。",
+                "HIS 打印到【易宠处方打印机】时先抓单上传，再转发到所选实体打印机出纸。",
+                "勾选「同时设为本机默认打印机」后 HIS 无需改配置；卸载时恢复原默认打印机。",
+                "「开启队列直采权限」可直读系统打印队列；「打印环境诊断」一次检查驱动、队列与打印机。" } },
         };
 
         // Layout in logical px.
-        private const int FormW = 540;
+        private const int FormW = 620;
         private const int TextLeft = 68;
         private const int HeaderH = 76;
 
@@ -80,16 +80,16 @@ namespace PriteTro
                 foreach (Section s in Sections)
                 {
                     _titleTops.Add(y);
-                    y += Dpi.F(32);
+                    y += Dpi.F(30);
                     var rects = new RectangleF[s.Lines.Length];
                     for (int i = 0; i < s.Lines.Length; i++)
                     {
                         SizeF sz = g.MeasureString(s.Lines[i], fBody, (int)textW);
                         rects[i] = new RectangleF(Dpi.F(TextLeft), y, textW, (float)Math.Ceiling(sz.Height) + 1);
-                        y += rects[i].Height + Dpi.F(5);
+                        y += rects[i].Height + Dpi.F(3);
                     }
                     _lineRects.Add(rects);
-                    y += Dpi.F(12);
+                    y += Dpi.F(8);
                 }
             }
             int footerTop = (int)Math.Ceiling(y);
@@ -113,11 +113,11 @@ namespace PriteTro
             _isWin11Dwm = Theme2026.ApplyCardWindowChrome(this, 16);
         }
 
-        protected override void OnKeyDown(KeyEventArgs e)
+        protected override bool ProcessDialogKey(Keys keyData)
         {
-            // Esc 关闭（模态与非模态一致）。
-            if (e.KeyCode == Keys.Escape) Close();
-            base.OnKeyDown(e);
+            // Esc 关闭（模态与非模态一致）；在这里处理，焦点落在按钮上时也生效。
+            if (keyData == Keys.Escape) { Close(); return true; }
+            return base.ProcessDialogKey(keyData);
         }
 
         protected override void OnMouseDown(MouseEventArgs e)
