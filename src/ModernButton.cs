@@ -27,6 +27,13 @@ namespace PriteTro
             Size = Dpi.Size(140, 42);
         }
 
+        protected override void OnTextChanged(EventArgs e)
+        {
+            // The text is painted by OnPaint, so a new text (e.g. after RefreshControlsState) needs a repaint.
+            Invalidate();
+            base.OnTextChanged(e);
+        }
+
         protected override void OnMouseEnter(EventArgs e)
         {
             _hover = true;
