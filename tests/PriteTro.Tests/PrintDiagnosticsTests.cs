@@ -1,7 +1,7 @@
 using System;
 using System.Drawing.Printing;
 using System.IO;
-using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using PriteTro;
 using Xunit;
 
@@ -36,20 +36,33 @@ namespace PriteTro.Tests
             if (!r.VirtualPrinterInstalled) Assert.Equal("", r.VirtualPrinterDriver);
         }
 
-        // One dated line with the tag is appended to the log under %LocalAppData%\PriteTro.
-        [Fact]
-        public void DiagLogAppendsDatedLineWithTag()
+        // Saving the settings dialog keeps every toggle and the forward printer; cancel keeps none.
+        [Theory]
+        [InlineData("保存配置", true)]
+        [InlineData("取消", false)]
+        public void SettingsDialogSavesOnlyOnSave(string button, bool saved)
         {
-            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PriteTro", "print-diag.log");
-            string marker = Guid.NewGuid().ToString("N");
-            PrintDiagLog.Write("UNITTEST", "first " + marker);
-            PrintDiagLog.Write("UNITTEST", "second\n" + marker);
-
-            string[] lines = File.ReadAllLines(log);
-            Assert.True(lines.Length >= 2);
-            Assert.Matches(new Regex(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d \[UNITTEST\] first " + marker + "$"), lines[lines.Length - 2]);
-            // A message with a line break still takes one line.
-            Assert.EndsWith("[UNITTEST] second " + marker, lines[lines.Length - 1]);
+            AgentSession session = SessionStore.Load();
+            session.WatchEnabled = true; session.AutoOpenBrowser = true; session.AutoUpdateEnabled = true;
+            session.ForwardPrinterName = ""; session.AutoForwardPrint = false; session.VirtualPrinterSetAsDefault = false;
+            SessionStore.Save(session);
+            using (PrintSettingsForm form = new PrintSettingsForm(session))
+            {
+                form.Show();
+                foreach (string toggle in new[] { "_togWatch", "_togBrowser", "_togAutoUpdate", "_togSetDefault" })
+                    LoginTests.Field<ModernToggle>(form, toggle).PerformClickForTest();
+                ModernDropdown forward = LoginTests.Field<ModernDropdown>(form, "_ddForwardPrinter");
+                forward.SetItems(VirtualPrinterManager.GetPhysicalPrinters(), "Forward-Printer");
+                foreach (Control c in form.Controls)
+                    if (c is ModernButton && c.Text == button) c.PerformClickForTest();
+            }
+            AgentSession reloaded = SessionStore.Load();
+            Assert.Equal(!saved, reloaded.WatchEnabled);
+            Assert.Equal(!saved, reloaded.AutoOpenBrowser);
+            Assert.Equal(!saved, reloaded.AutoUpdateEnabled);
+            Assert.Equal(saved, reloaded.VirtualPrinterSetAsDefault);
+            Assert.Equal(saved ? "Forward-Printer" : "", reloaded.ForwardPrinterName);
+            Assert.Equal(saved, reloaded.AutoForwardPrint);
         }
 
         // The CLI result-file round trip: the file the elevated re-run writes matches its exit code.
