@@ -12,10 +12,14 @@ port=${PRITETRO_PORT:-18080}
 data=${PRITETRO_DATA:-/tmp/pritetro-server}
 releases=${PRITETRO_RELEASES:-/tmp/pritetro-releases}
 
-grep -q '^FileDevice Yes' /etc/cups/cups-files.conf 2>/dev/null || echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
-if ! lpstat -r >/dev/null 2>&1; then
+if ! grep -q '^FileDevice Yes' /etc/cups/cups-files.conf 2>/dev/null; then
+    echo 'FileDevice Yes' >> /etc/cups/cups-files.conf
+    pkill -x cupsd && sleep 1 || true   # a scheduler started by the package reads it only at start
+fi
+# lpstat -r exits 0 either way, so its words tell whether the scheduler runs.
+if ! lpstat -r 2>/dev/null | grep -q 'is running'; then
     cupsd
-    for i in $(seq 1 50); do lpstat -r >/dev/null 2>&1 && break; sleep 0.2; done
+    for i in $(seq 1 50); do lpstat -r 2>/dev/null | grep -q 'is running' && break; sleep 0.2; done
 fi
 for q in HIS-Printer Forward-Printer; do
     lpstat -p "$q" >/dev/null 2>&1 || lpadmin -p "$q" -E -v file:///dev/null
