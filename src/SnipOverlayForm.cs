@@ -25,6 +25,7 @@ namespace PriteTro
             FormBorderStyle = FormBorderStyle.None;
             // Covers every monitor. Client coordinates still start at 0,0 where the screenshot is
             // drawn.
+            StartPosition = FormStartPosition.Manual;
             Bounds = SystemInformation.VirtualScreen;
             TopMost = true;
             DoubleBuffered = true;

@@ -46,12 +46,12 @@ namespace PriteTro.Tests
             return true;
         }
 
-        /// <summary>Reads (no args) or writes (one arg) a private field of the pill, else calls its private method.</summary>
-        public static object Priv(FloatingPillForm f, string name, params object[] args)
+        /// <summary>Reads (no args) or writes (one arg) a private field of the form, else calls its private method.</summary>
+        public static object Priv(Form f, string name, params object[] args)
         {
             const BindingFlags any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-            FieldInfo field = typeof(FloatingPillForm).GetField(name, any);
-            if (field == null) return typeof(FloatingPillForm).GetMethod(name, any).Invoke(f, args);
+            FieldInfo field = f.GetType().GetField(name, any);
+            if (field == null) return f.GetType().GetMethod(name, any).Invoke(f, args);
             if (args.Length == 1) field.SetValue(f, args[0]);
             return field.GetValue(f);
         }

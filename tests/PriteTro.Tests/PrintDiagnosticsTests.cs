@@ -1,6 +1,10 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.Drawing.Printing;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using PriteTro;
 using Xunit;
@@ -34,6 +38,39 @@ namespace PriteTro.Tests
             Assert.Equal(VirtualPrinterManager.IsVirtualPrinterInstalled(), r.VirtualPrinterInstalled);
             Assert.Equal(VirtualPrinterManager.FindAvailableXpsDriver(), r.AvailableXpsDriver);
             if (!r.VirtualPrinterInstalled) Assert.Equal("", r.VirtualPrinterDriver);
+        }
+
+        // The diagnostics dialog, opened from the settings' 打印环境诊断 button, names the spooler's
+        // default printer and counts and names its queues (the ones stubs/up.sh makes).
+        [Fact]
+        public void DiagnosticsDialogRowsAgreeWithSpooler()
+        {
+            Dictionary<string, string> rows = new Dictionary<string, string>();
+            using (PrintSettingsForm settings = new PrintSettingsForm(SessionStore.Load()))
+            using (Timer t = new Timer { Interval = 200 })
+            {
+                settings.Show();
+                t.Tick += delegate
+                {
+                    foreach (Form open in Application.OpenForms)
+                    {
+                        if (!(open is PrintDiagnosticsForm)) continue;
+                        foreach (object r in LoginTests.Field<IEnumerable>(open, "_rows"))
+                            rows[(string)r.GetType().GetField("Title").GetValue(r)] = (string)r.GetType().GetField("Detail").GetValue(r);
+                        open.Close();
+                        break;
+                    }
+                };
+                t.Start();
+                LoginTests.Field<ModernButton>(settings, "_btnDiag").PerformClickForTest();
+            }
+            string def = Regex.Match(Kit.Run("lpstat", "-d"), @":\s*(\S+)").Groups[1].Value;
+            Assert.Contains("默认打印机：" + def, rows.Keys);
+            List<string> queues = new List<string>(Kit.Run("lpstat", "-e").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+            Assert.Contains("HIS-Printer", queues);
+            Assert.Contains("Forward-Printer", queues);
+            string shown = rows["实体打印机：共 " + queues.Count + " 台"];
+            Assert.Equal(queues.OrderBy(q => q), shown.Split('、').OrderBy(q => q));
         }
 
         // Saving the settings dialog keeps every toggle and the forward printer; cancel keeps none.
