@@ -17,7 +17,7 @@ namespace PriteTro.Tests
         public void SnipOverlayCoversScreenAndReturnsDraggedArea()
         {
             Rectangle vs = SystemInformation.VirtualScreen;
-            using (Bitmap full = new Bitmap(vs.Width, vs.Height, PixelFormat.Format24bppRgb))
+            using (Bitmap full = new Bitmap(vs.Width, vs.Height, PixelFormat.Format32bppRgb))
             {
                 using (Graphics g = Graphics.FromImage(full))
                 using (Bitmap rx = Kit.Prescription()) { g.Clear(Color.White); g.DrawImage(rx, 100, 80); }
