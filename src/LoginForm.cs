@@ -333,6 +333,9 @@ namespace PriteTro
 
         private void TriggerLogin()
         {
+            // The button stays disabled while a login runs; Enter must not queue a second one.
+            if (!_btnLogin.Enabled) return;
+
             // The phone and server are trimmed, but the password is used exactly as typed.
             string server = _boxServer.InputText.Trim();
             string phone = _boxPhone.InputText.Trim();
@@ -372,23 +375,29 @@ namespace PriteTro
 
                 // BeginInvoke marshals back to the UI thread, which is the only place controls are
                 // touched. A null or empty result means success.
-                BeginInvoke(new Action(delegate
+                // A window closed while the request ran has no handle left, and BeginInvoke
+                // throws; the answer is then dropped.
+                try
                 {
-                    _btnLogin.Enabled = true;
-                    _btnLogin.Text = "登录并绑定当前诊室";
+                    BeginInvoke(new Action(delegate
+                    {
+                        _btnLogin.Enabled = true;
+                        _btnLogin.Text = "登录并绑定当前诊室";
 
-                    if (string.IsNullOrEmpty(err))
-                    {
-                        DialogResult = DialogResult.OK;
-                        Close();
-                    }
-                    else
-                    {
-                        _errorMessage = err;
-                        RelayoutVertical();
-                        Invalidate();
-                    }
-                }));
+                        if (string.IsNullOrEmpty(err))
+                        {
+                            DialogResult = DialogResult.OK;
+                            Close();
+                        }
+                        else
+                        {
+                            _errorMessage = err;
+                            RelayoutVertical();
+                            Invalidate();
+                        }
+                    }));
+                }
+                catch (InvalidOperationException) { }
             });
         }
     }

@@ -76,8 +76,10 @@ namespace PriteTro
             // Click handlers run even when the list is empty; only the menu is skipped.
             base.OnClick(e);
             if (_items.Count == 0) return;
+            Font menuFont = Dpi.Font(13f);
+            Font boldFont = Dpi.Font(13f, FontStyle.Bold);
             ContextMenuStrip menu = new ContextMenuStrip();
-            menu.Font = Dpi.Font(13f);
+            menu.Font = menuFont;
             menu.ShowImageMargin = false;
             menu.BackColor = Color.White;
             for (int i = 0; i < _items.Count; i++)
@@ -86,7 +88,7 @@ namespace PriteTro
                 // closures, so without it every item would select index _items.Count.
                 int idx = i;
                 ToolStripMenuItem item = new ToolStripMenuItem(_items[i]);
-                if (idx == _selectedIndex) item.Font = Dpi.Font(13f, FontStyle.Bold);
+                if (idx == _selectedIndex) item.Font = boldFont;
                 item.Click += delegate
                 {
                     _selectedIndex = idx;
@@ -97,6 +99,12 @@ namespace PriteTro
                 };
                 menu.Items.Add(item);
             }
+            // Each click builds a new menu, so it is released with its fonts once it has closed.
+            // The release is posted, so it runs after the clicked item's handler.
+            menu.Closed += delegate
+            {
+                menu.BeginInvoke(new Action(delegate { menu.Dispose(); menuFont.Dispose(); boldFont.Dispose(); }));
+            };
             // The menu opens 4 units below the control's bottom edge, aligned to its left side.
             menu.Show(this, new Point(0, Height + Dpi.S(4)));
         }

@@ -145,9 +145,11 @@ namespace PriteTro
                 // an empty name back to this exact text, so both strings must stay identical.
                 _session.MonitoredPrinterName = selPrinter == "自动监听本机全部打印机（推荐 · 零配置）" ? "" : selPrinter.Trim();
                 string selForward = _ddForwardPrinter.SelectedItem ?? "";
-                // The forward printer is only overwritten by a real selection. An empty or utility
-                // selection keeps the previous ForwardPrinterName and AutoForwardPrint.
-                if (!string.IsNullOrEmpty(selForward) && !VirtualPrinterManager.IsUtilityPrinter(selForward))
+                // The forward printer is only overwritten by a real selection. An empty, utility or
+                // "no physical printer" hint selection keeps the previous ForwardPrinterName and
+                // AutoForwardPrint; the hint must match the text RefreshControlsState adds.
+                if (!string.IsNullOrEmpty(selForward) && !VirtualPrinterManager.IsUtilityPrinter(selForward)
+                    && selForward != "（未检测到实体打印机，可先仅抓单）")
                 {
                     _session.ForwardPrinterName = selForward.Trim();
                     _session.AutoForwardPrint = true;
@@ -234,9 +236,10 @@ namespace PriteTro
                 _session.OriginalDefaultPrinterName = orig;
 
             string selFwd = _ddForwardPrinter.SelectedItem ?? "";
-            // Forward target: the dropdown choice if it is a real printer, else the recorded
-            // original default. If neither is set, the name stays as it was.
-            if (!string.IsNullOrEmpty(selFwd) && !VirtualPrinterManager.IsUtilityPrinter(selFwd))
+            // Forward target: the dropdown choice if it is a real printer (not the hint), else the
+            // recorded original default. If neither is set, the name stays as it was.
+            if (!string.IsNullOrEmpty(selFwd) && !VirtualPrinterManager.IsUtilityPrinter(selFwd)
+                && selFwd != "（未检测到实体打印机，可先仅抓单）")
                 _session.ForwardPrinterName = selFwd.Trim();
             else if (!string.IsNullOrEmpty(_session.OriginalDefaultPrinterName))
                 _session.ForwardPrinterName = _session.OriginalDefaultPrinterName;

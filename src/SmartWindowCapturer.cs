@@ -20,6 +20,7 @@ namespace PriteTro
         /// </summary>
         public static WindowShot CaptureActiveHisWindow(int ignorePid)
         {
+            Bitmap bmp = null;
             try
             {
                 IntPtr fg = NativeWin32.GetForegroundWindow();
@@ -84,7 +85,7 @@ namespace PriteTro
                 if (capture.Width < 120 || capture.Height < 120)
                     capture = Screen.PrimaryScreen.Bounds;
 
-                var bmp = new Bitmap(capture.Width, capture.Height, PixelFormat.Format24bppRgb);
+                bmp = new Bitmap(capture.Width, capture.Height, PixelFormat.Format24bppRgb);
                 using (Graphics g = Graphics.FromImage(bmp))
                 {
                     // Copies visible screen pixels, so anything overlapping the window appears in
@@ -99,6 +100,8 @@ namespace PriteTro
             }
             catch
             {
+                // A failed screen copy releases the bitmap it was filling.
+                if (bmp != null) bmp.Dispose();
                 return null;
             }
         }

@@ -95,6 +95,8 @@ namespace PriteTro
                 Close();
             };
             _timer.Start();
+            // A toast closed early by a click releases its timer with it.
+            FormClosed += delegate { _timer.Dispose(); };
         }
 
         protected override void OnHandleCreated(EventArgs e)

@@ -312,10 +312,12 @@ namespace PriteTro
                 }
                 NativeWin32.ClosePrinter(hp);
 
-                if (setDefault) NativeWinSpoolV23.SetDefaultPrinter(VIRTUAL_PRINTER_NAME);
+                bool madeDefault = setDefault && NativeWinSpoolV23.SetDefaultPrinter(VIRTUAL_PRINTER_NAME);
 
-                msg = setDefault
+                msg = madeDefault
                     ? "已创建【易宠处方打印机】并设为默认打印机"
+                    : setDefault
+                    ? "已创建【易宠处方打印机】，但设为默认打印机失败 (Win32Error=" + Marshal.GetLastWin32Error() + ")"
                     : "已创建【易宠处方打印机】（未改动系统默认打印机）";
                 return true;
             }
@@ -336,6 +338,12 @@ namespace PriteTro
                     NativeWinSpoolV23.SetDefaultPrinter(restoreDefaultPrinter);
                 }
                 bool del = DeletePrinterIfExists(VIRTUAL_PRINTER_NAME);
+                // False also comes from a failed delete; a printer still installed is a failure.
+                if (!del && IsVirtualPrinterInstalled())
+                {
+                    msg = "卸载【易宠处方打印机】失败，打印机仍在（请检查权限或待打印任务）";
+                    return false;
+                }
                 msg = del
                     ? "已卸载【易宠处方打印机】并恢复设置"
                     : "未检测到需要卸载的【易宠处方打印机】";

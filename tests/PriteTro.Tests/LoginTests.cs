@@ -1,5 +1,8 @@
 using System;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -42,6 +45,60 @@ namespace PriteTro.Tests
             Assert.NotEqual(DialogResult.OK, RunLogin(session, server, phone, password, out error));
             Assert.StartsWith(expected, error);
             Assert.Equal("", session.Token);
+        }
+
+        // Enter pressed again while a login runs sends no second request, and a window closed
+        // before the answer arrives leaves the process running.
+        [Fact]
+        public void LoginRunsOnceAndSurvivesTheWindowClosing()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int requests = 0;
+            ManualResetEvent answer = new ManualResetEvent(false);
+            new Thread(delegate()
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = listener.AcceptTcpClient();
+                        Interlocked.Increment(ref requests);
+                        ThreadPool.QueueUserWorkItem(delegate { answer.WaitOne(); client.Close(); });
+                    }
+                }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                LoginForm form = new LoginForm(new AgentSession());
+                form.Show();
+                Field<ModernTextBox>(form, "_boxServer").InputText = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+                Field<ModernTextBox>(form, "_boxPhone").InputText = "13800000000";
+                Field<ModernTextBox>(form, "_boxPass").InputText = "demo123";
+                MethodInfo keyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
+                for (int i = 0; i < 2; i++)
+                    keyDown.Invoke(Field<ModernTextBox>(form, "_boxPass").InnerBox, new object[] { new KeyEventArgs(Keys.Return) });
+                Pump(() => requests > 0, 10);
+                Pump(() => false, 1);
+                Assert.Equal(1, requests);
+
+                form.Close();
+                answer.Set();
+                Pump(() => false, 2);
+                Assert.True(form.IsDisposed);
+            }
+            finally { answer.Set(); listener.Stop(); }
+        }
+
+        private static void Pump(Func<bool> done, int seconds)
+        {
+            DateTime until = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < until && !done())
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
         }
 
         /// <summary>Types into the window's fields, presses the login button and waits for the answer.</summary>

@@ -73,7 +73,8 @@ namespace PriteTro.Tests
             Assert.Equal(queues.OrderBy(q => q), shown.Split('、').OrderBy(q => q));
         }
 
-        // Saving the settings dialog keeps every toggle and the forward printer; cancel keeps none.
+        // Saving the settings dialog keeps every toggle and the forward printer picked from its menu; cancel
+        // keeps none.
         [Theory]
         [InlineData("保存配置", true)]
         [InlineData("取消", false)]
@@ -89,7 +90,13 @@ namespace PriteTro.Tests
                 foreach (string toggle in new[] { "_togWatch", "_togBrowser", "_togAutoUpdate", "_togSetDefault" })
                     LoginTests.Field<ModernToggle>(form, toggle).PerformClickForTest();
                 ModernDropdown forward = LoginTests.Field<ModernDropdown>(form, "_ddForwardPrinter");
-                forward.SetItems(VirtualPrinterManager.GetPhysicalPrinters(), "Forward-Printer");
+                forward.PerformClickForTest();
+                ToolStrip menu = ToolStripManager.FindToolStrip("");
+                foreach (ToolStripItem item in menu.Items)
+                    if (item.Text == "Forward-Printer") item.PerformClick();
+                Application.DoEvents();
+                Assert.Equal("Forward-Printer", forward.SelectedItem);
+                Assert.Null(ToolStripManager.FindToolStrip("")); // the closed menu is released
                 foreach (Control c in form.Controls)
                     if (c is ModernButton && c.Text == button) c.PerformClickForTest();
             }
