@@ -79,26 +79,16 @@ namespace PriteTro.Tests
                 MethodInfo keyDown = typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic);
                 for (int i = 0; i < 2; i++)
                     keyDown.Invoke(Field<ModernTextBox>(form, "_boxPass").InnerBox, new object[] { new KeyEventArgs(Keys.Return) });
-                Pump(() => requests > 0, 10);
-                Pump(() => false, 1);
+                Kit.PumpUntil(() => requests > 0, 10);
+                Kit.PumpUntil(() => false, 1);
                 Assert.Equal(1, requests);
 
                 form.Close();
                 answer.Set();
-                Pump(() => false, 2);
+                Kit.PumpUntil(() => false, 2);
                 Assert.True(form.IsDisposed);
             }
             finally { answer.Set(); listener.Stop(); }
-        }
-
-        private static void Pump(Func<bool> done, int seconds)
-        {
-            DateTime until = DateTime.Now.AddSeconds(seconds);
-            while (DateTime.Now < until && !done())
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
         }
 
         /// <summary>Types into the window's fields, presses the login button and waits for the answer.</summary>
