@@ -93,7 +93,7 @@ namespace PriteTro
                     // The highlight line is clipped to the rounded path and stops a corner radius
                     // short of each end, so it never crosses the rounded corners. Restore drops
                     // the clip before the text is drawn.
-                    var topSaved = gSaveClip(e.Graphics, path);
+                    var topSaved = SaveClip(e.Graphics, path);
                     using (Pen top = new Pen(Color.FromArgb(52, 255, 255, 255), Dpi.F(1f)))
                     {
                         e.Graphics.DrawLine(top, frame.Left + corner, frame.Top + 1f, frame.Right - corner, frame.Top + 1f);
@@ -125,7 +125,7 @@ namespace PriteTro
         /// <summary>
         /// The returned state must be passed to Graphics.Restore to undo the clip.
         /// </summary>
-        private static GraphicsState gSaveClip(Graphics g, GraphicsPath p)
+        private static GraphicsState SaveClip(Graphics g, GraphicsPath p)
         {
             var state = g.Save();
             g.SetClip(p);
