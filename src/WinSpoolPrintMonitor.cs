@@ -206,8 +206,8 @@ namespace PriteTro
                     if (!local) continue;
 
                     // 跳过自身转发产生的任务。
-                    string doc0 = (info.pDocument ?? "").Trim();
-                    if (doc0.IndexOf("EvbeVoForward", StringComparison.OrdinalIgnoreCase) >= 0) continue;
+                    string docName = (info.pDocument ?? "").Trim();
+                    if (docName.IndexOf("EvbeVoForward", StringComparison.OrdinalIgnoreCase) >= 0) continue;
 
                     // 粗粒度时间去重：极短时间内的连续多任务只记一条。
                     bool emit = false;
@@ -220,10 +220,10 @@ namespace PriteTro
                         // example, with A reported at 0 s, A again at 1.5 s is dropped but B at
                         // 1.5 s is reported. The first job always passes because the last time
                         // starts at MinValue.
-                        if (gap >= 2.2 || (!string.IsNullOrEmpty(doc0) && doc0 != _lastFiredDoc && gap >= 0.9))
+                        if (gap >= 2.2 || (!string.IsNullOrEmpty(docName) && docName != _lastFiredDoc && gap >= 0.9))
                         {
                             _lastFiredUtc = nowUtc;
-                            _lastFiredDoc = doc0;
+                            _lastFiredDoc = docName;
                             emit = true;
                         }
                     }
@@ -233,7 +233,7 @@ namespace PriteTro
                     PrintJobEvent evt = new PrintJobEvent();
                     evt.PrinterName = printerName;
                     evt.JobId = info.JobId;
-                    evt.DocumentName = doc0;
+                    evt.DocumentName = docName;
                     evt.MachineName = machine;
                     // Running the callback on the thread pool keeps a slow handler from stalling
                     // the watch loop. evt is declared per iteration, so each callback gets its
