@@ -65,7 +65,7 @@ namespace PriteTro
             // Icon rounded box
             RectangleF icoR = Dpi.RectF(12f, 12f, 32f, 32f);
             using (GraphicsPath pIco = Theme2026.RoundedRect(icoR, Dpi.F(9f)))
-            using (SolidBrush bIco = new SolidBrush(_accent ? Color.White : Color.White))
+            using (SolidBrush bIco = new SolidBrush(Color.White))
             using (Pen pnIco = new Pen(_accent ? Theme2026.TealBorder : Theme2026.Border, Dpi.F(1f)))
             {
                 e.Graphics.FillPath(bIco, pIco);

@@ -96,7 +96,7 @@ namespace PriteTro
                 {
                     // The dashed border marks the empty drop target, as opposed to the solid
                     // border of the recent-capture view.
-                    pn.DashStyle = System.Drawing.Drawing2D.DashStyle.Dash;
+                    pn.DashStyle = DashStyle.Dash;
                     e.Graphics.FillPath(b, p);
                     e.Graphics.DrawPath(pn, p);
                 }

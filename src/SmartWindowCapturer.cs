@@ -177,8 +177,7 @@ namespace PriteTro
             try
             {
                 int cloaked = 0;
-                // 4 is sizeof(int), the size of the cloaked value.
-                int hr = NativeWin32.DwmGetWindowAttribute(hWnd, NativeWin32.DWMWA_CLOAKED, out cloaked, 4);
+                int hr = NativeWin32.DwmGetWindowAttribute(hWnd, NativeWin32.DWMWA_CLOAKED, out cloaked, sizeof(int));
                 return hr == 0 && cloaked != 0;
             }
             catch { return false; }

@@ -140,7 +140,7 @@ namespace PriteTro
                 }
                 finally
                 {
-                    if (p != null && p is IDisposable) ((IDisposable)p).Dispose();
+                    if (p != null) p.Dispose();
                 }
             }
             catch (System.ComponentModel.Win32Exception w)

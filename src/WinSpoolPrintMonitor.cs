@@ -94,7 +94,7 @@ namespace PriteTro
                     // 0x900 = PRINTER_CHANGE_ADD_JOB | PRINTER_CHANGE_WRITE_JOB
                     changeHandle = NativeWin32.FindFirstPrinterChangeNotification(
                         hPrinter,
-                        2304u,
+                        0x900u,
                         0, IntPtr.Zero);
 
                     // On failure the handle is null or INVALID_HANDLE_VALUE, and the loop falls
